@@ -12,7 +12,7 @@ namespace CalveTia.App;
 public partial class App : Application
 {
     private static readonly string[] SupportedLanguages =
-        ["tr", "en", "es", "de", "fr", "pt", "ru", "ar", "zh-Hans", "ja"];
+        AppSettings.SupportedLanguages;
 
     private Mutex? _singleInstanceMutex;
     private AppState? _state;

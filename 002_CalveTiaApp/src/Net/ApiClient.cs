@@ -44,8 +44,8 @@ public sealed class ApiClient : IDisposable
     {
         var request = new RegisterDeviceRequest(
             EnrollmentKey: enrollmentKey,
-            DisplayName: machineName,
-            OsInfo: Environment.OSVersion.VersionString,
+            MachineName: machineName,
+            OsVersion: Environment.OSVersion.VersionString,
             AgentVersion: AppVersion.Current);
 
         // No device headers here, because the device has no identity until this call returns one.
