@@ -17,7 +17,7 @@ public sealed class RuleTests
     public async Task ApiClient_turns_a_bare_error_status_and_a_missing_server_into_results()
     {
         await using var standIn = StandIn.Start();
-        using var wrongPath = new ApiClient(new AppSettings { ServerUrl = standIn.Settings.ServerUrl + "nowhere/" });
+        using var wrongPath = new ApiClient(new AppSettings { ServerUrl = standIn.Settings.ServerHttpBase + "nowhere/" });
         var notFound = await wrongPath.RegisterAsync("pc", null, default);
         Assert.Equal("NotFound", notFound.ErrorCode);
         Assert.Equal("The server answered with an error (HTTP 404).", notFound.ErrorMessage);

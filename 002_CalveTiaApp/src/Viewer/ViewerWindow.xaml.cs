@@ -72,6 +72,8 @@ public partial class ViewerWindow : Window
         try
         {
             await _session.ConnectAsync(_cts.Token);
+            // Receives until the relay closes; Closed reports why.
+            await _session.RunAsync(_cts.Token);
         }
         catch (Exception ex)
         {

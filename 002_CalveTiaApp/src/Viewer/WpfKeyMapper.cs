@@ -15,6 +15,11 @@ internal static class WpfKeyMapper
 
     public static string? ToCode(Key key) => Map.GetValueOrDefault(key);
 
+    /// <summary>The agent's inverse of ToCode; of two keys sharing a code, either one is returned.</summary>
+    public static Key? FromCode(string code) => Codes.TryGetValue(code, out var key) ? key : null;
+
+    private static readonly Dictionary<string, Key> Codes = Map.DistinctBy(p => p.Value).ToDictionary(p => p.Value, p => p.Key);
+
     private static Dictionary<Key, string> Build()
     {
         var d = new Dictionary<Key, string>();
