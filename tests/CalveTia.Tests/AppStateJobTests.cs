@@ -19,7 +19,8 @@ public sealed class AppStateJobTests
 
         await StandIn.EventuallyAsync(() => state.Status == ConnectionStatus.Connected);
 
-        Assert.Equal(state.DeviceCode, new IdentityStore().Load()!.DeviceCode);
+        using (var restarted = new AppState(standIn.Settings))
+            Assert.Equal(state.DeviceCode, restarted.DeviceCode);
         Assert.NotNull(state.CurrentAccessPassword);
         using var api = new ApiClient(standIn.Settings);
         Assert.True((await api.GetMeAsync(state.Identity!, default)).Value!.AccessPasswordEnabled);

@@ -1,4 +1,3 @@
-using System.ComponentModel.DataAnnotations;
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -7,6 +6,7 @@ using CalveTia.App.Diagnostics;
 using CalveTia.App.Identity;
 using CalveTia.App.Net;
 using CalveTia.Contracts;
+using CalveTia.ServerStub;
 using Xunit;
 
 namespace CalveTia.Tests;
@@ -87,6 +87,9 @@ public sealed class RuleTests
     [Fact]
     public void Contracts_validate_as_their_comments_say()
     {
+        // As the server checks a body: the attributes sit on the records' constructor parameters.
+        static bool IsValid(object request) => RequestValidator.Validate(request).Count == 0;
+
         Assert.True(IsValid(new LoginRequest("alice", "pw")));
         Assert.True(IsValid(new LoginRequest("alice", "pw", "1234567890")));
         Assert.False(IsValid(new LoginRequest("alice", "pw", "12345678901")));
@@ -112,13 +115,5 @@ public sealed class RuleTests
         var added = File.ReadAllText(path)[before..];
         Assert.Contains("RuleTests", added);
         Assert.Contains("boom", added);
-    }
-
-    /// <summary>The attributes sit on the records' constructor parameters, where Validator does not look.</summary>
-    private static bool IsValid(object request)
-    {
-        var parameters = request.GetType().GetConstructors().Single().GetParameters();
-        return parameters.All(p => p.GetCustomAttributes(typeof(ValidationAttribute), true).Cast<ValidationAttribute>()
-            .All(a => a.IsValid(request.GetType().GetProperty(p.Name!)!.GetValue(request))));
     }
 }
