@@ -2,8 +2,9 @@
 using System.Runtime.Versioning;
 using CalveTia.App.Config;
 
-// The WindowsDesktop reference pack carries the real types; off Windows these are meant to win.
-#pragma warning disable CS0436
+// The WindowsDesktop reference pack carries the real types; off Windows these are meant to win. This file is
+// only compiled off Windows, so the Unix-only file mode below is always available.
+#pragma warning disable CS0436, CA1416
 
 namespace System.Security.Cryptography;
 

@@ -78,6 +78,28 @@ public sealed class ChannelAndViewerTests
     }
 
     [Fact]
+    public async Task Channel_reports_the_loss_of_the_server_and_keeps_trying()
+    {
+        var standIn = StandIn.Start();
+        var device = await standIn.RegisterDeviceAsync(save: false);
+        var log = new List<string>();
+        var channel = new ControlChannelClient(standIn.Settings, device, new AccessPasswordStore(), m => { lock (log) log.Add(m); });
+        var changes = new ConcurrentQueue<bool>();
+        channel.OnlineChanged += changes.Enqueue;
+        using var cts = new CancellationTokenSource();
+        var run = channel.RunForeverAsync(cts.Token);
+        await StandIn.EventuallyAsync(() => changes.Contains(true));
+
+        await standIn.DisposeAsync();
+
+        // Connected, then the loss, then a refused retry after the first delay.
+        await StandIn.EventuallyAsync(() => { lock (log) return log.Count >= 3; });
+        Assert.Equal([true, false], changes);
+        cts.Cancel();
+        await run;
+    }
+
+    [Fact]
     public async Task Channel_answers_a_fixed_password_without_using_up_the_rotating_one()
     {
         await using var standIn = StandIn.Start();
