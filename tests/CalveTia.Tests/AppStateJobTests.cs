@@ -143,7 +143,7 @@ public sealed class AppStateJobTests
         using var api = new ApiClient(standIn.Settings);
         await api.LinkAsync(device, "alice", StandIn.Password, null, null, default);
         await standIn.StartChannelAsync(device);
-        var token = await standIn.LoginAsync("alice");
+        var token = (await api.LoginAsync("alice", StandIn.Password, null, default)).Value!.AccessToken;
 
         var response = await standIn.SendAsBearerAsync(HttpMethod.Post, $"api/devices/{device.DeviceCode}/exec", token, new ExecRequest("Get-Date"));
         var result = await response.Content.ReadFromJsonAsync<ExecResult>();

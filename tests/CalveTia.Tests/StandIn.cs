@@ -44,12 +44,6 @@ public sealed class StandIn : IAsyncDisposable
         response.EnsureSuccessStatusCode();
     }
 
-    public async Task<string> LoginAsync(string username)
-    {
-        var response = await Http.PostAsJsonAsync("api/auth/login", new LoginRequest(username, Password));
-        return (await response.Content.ReadFromJsonAsync<LoginResponse>())!.AccessToken;
-    }
-
     /// <summary>
     /// Registers a device as AppState does; saving it spares a new AppState IdentityStore's 15 s wait for a
     /// missing file.
@@ -64,9 +58,9 @@ public sealed class StandIn : IAsyncDisposable
     }
 
     /// <summary>Runs a real control channel for the device until the stand-in is disposed, once it is online.</summary>
-    public async Task<ControlChannelClient> StartChannelAsync(DeviceIdentity identity, List<string>? log = null)
+    public async Task<ControlChannelClient> StartChannelAsync(DeviceIdentity identity)
     {
-        var channel = new ControlChannelClient(Settings, identity, new AccessPasswordStore(), m => { lock (_channels) log?.Add(m); });
+        var channel = new ControlChannelClient(Settings, identity, new AccessPasswordStore(), _ => { });
         var online = new TaskCompletionSource();
         channel.OnlineChanged += up => { if (up) online.TrySetResult(); };
         _ = channel.RunForeverAsync(_channels.Token);
