@@ -97,6 +97,15 @@ public partial class App : Application
     /// </summary>
     public static void RestartProcess()
     {
+        // The new instance only starts if the named mutex no longer exists, so this instance
+        // releases and closes it first.
+        if (Current is App { _singleInstanceMutex: { } mutex } app)
+        {
+            mutex.ReleaseMutex();
+            mutex.Dispose();
+            app._singleInstanceMutex = null;
+        }
+
         try
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!)
@@ -137,8 +146,8 @@ public partial class App : Application
         _cts.Cancel();
         _tray?.Dispose();
         _state?.Dispose();
-        // Null in a refused second instance. A mutex must be released by the thread that owns it,
-        // here the UI thread that created it in OnStartup.
+        // Null in a refused second instance and after RestartProcess. A mutex must be released by
+        // the thread that owns it, here the UI thread that created it in OnStartup.
         _singleInstanceMutex?.ReleaseMutex();
         base.OnExit(e);
     }

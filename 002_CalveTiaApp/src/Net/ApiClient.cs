@@ -205,7 +205,8 @@ public sealed class ApiClient : IDisposable
                 error?.Code ?? response.StatusCode.ToString(),
                 error?.Message ?? string.Format(Strings.ApiClient_ServerError, (int)response.StatusCode));
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+        // A cancelled ct propagates; a TaskCanceledException without it is HttpClient's timeout.
+        catch (Exception ex) when (ex is HttpRequestException or JsonException || ex is TaskCanceledException && !ct.IsCancellationRequested)
         {
             return ApiResult<T>.Fail("network_error", ex is TaskCanceledException
                 ? Strings.ApiClient_Timeout

@@ -246,6 +246,9 @@ public static class Strings
     public static string MainWindow_UsernameLabel =>
             ResourceManager.GetString("MainWindow_UsernameLabel", Culture) ?? "MainWindow_UsernameLabel";
 
+    public static string ServiceInstaller_ConfigFailed =>
+            ResourceManager.GetString("ServiceInstaller_ConfigFailed", Culture) ?? "ServiceInstaller_ConfigFailed";
+
     public static string ServiceInstaller_CreateFailed =>
             ResourceManager.GetString("ServiceInstaller_CreateFailed", Culture) ?? "ServiceInstaller_CreateFailed";
 

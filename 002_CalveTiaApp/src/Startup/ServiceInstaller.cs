@@ -66,7 +66,11 @@ public static class ServiceInstaller
             {
                 // An existing service is only reconfigured. Its display name, description and
                 // failure actions are left unchanged.
-                Run("config", $"{ServiceName} binPath= \"{escapedBinPath}\" start= auto obj= LocalSystem");
+                var (code, output) = Run("config", $"{ServiceName} binPath= \"{escapedBinPath}\" start= auto obj= LocalSystem");
+                if (code != 0)
+                {
+                    return (false, string.Format(Resources.Strings.ServiceInstaller_ConfigFailed, code, output));
+                }
             }
             else
             {

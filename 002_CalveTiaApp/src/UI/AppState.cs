@@ -61,6 +61,8 @@ public sealed class AppState : INotifyPropertyChanged, IDisposable
         // returns early only on success or cancellation.
         if (Identity is null)
             await RegisterWithRetryAsync(ct);
+        // A retry loop ended by cancellation leaves no identity to go on with.
+        ct.ThrowIfCancellationRequested();
 
         // Raised after registration so that bindings pick up a device code that was created just
         // now.
@@ -219,7 +221,9 @@ public sealed class AppState : INotifyPropertyChanged, IDisposable
 
         // The server must accept the fixed password before the service is installed. Otherwise the
         // fixed password is cleared again.
-        var enableResult = await _api.SetAccessPasswordEnabledAsync(Identity, true, ct);
+        ApiResult<DeviceSelfInfo> enableResult;
+        try { enableResult = await _api.SetAccessPasswordEnabledAsync(Identity, true, ct); }
+        catch { _accessPasswords.ClearFixed(); throw; }
         if (!enableResult.Success)
         {
             _accessPasswords.ClearFixed();

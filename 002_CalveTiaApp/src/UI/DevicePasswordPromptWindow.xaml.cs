@@ -105,9 +105,9 @@ public partial class DevicePasswordPromptWindow : Window
 
     private async void OnConnectClick(object sender, RoutedEventArgs e)
     {
-        // Enter and Click share this path. Submitting is ignored once time is up or the box is
-        // empty.
-        if (_remainingSeconds <= 0 || PasswordBox.Password.Length == 0)
+        // Enter and Click share this path. Submitting is ignored while a submission is in flight,
+        // once time is up or when the box is empty.
+        if (_submitting || _remainingSeconds <= 0 || PasswordBox.Password.Length == 0)
             return;
 
         _submitting = true;

@@ -18,6 +18,8 @@ public partial class ViewerWindow : Window
     private WindowState _preFullscreenState;
     private WindowStyle _preFullscreenStyle;
     private bool _minimizedThrottleActive;
+    // The subtitle shown again when the remote returns to the default desktop.
+    private string _machineInfo = "";
 
     /// <summary>
     /// The session is created after InitializeComponent, so _suppressConfigEvents starts true to
@@ -41,6 +43,8 @@ public partial class ViewerWindow : Window
 
         Loaded += async (_, _) => await StartAsync();
         Closing += (_, _) => _cts.Cancel();
+        // Releases the socket once the window is gone.
+        Closed += (_, _) => _session.Dispose();
 
         // Minimizing throttles the stream: demanding quality on a window nobody can see is
         // wasted work/bandwidth.
@@ -115,7 +119,7 @@ public partial class ViewerWindow : Window
     {
         Dispatcher.BeginInvoke(() =>
         {
-            SubBlock.Text = $"{info.Machine} · v{info.Version}{(info.Elevated == true ? CalveTia.App.Resources.Strings.Viewer_ElevatedSuffix : "")}";
+            SubBlock.Text = _machineInfo = $"{info.Machine} · v{info.Version}{(info.Elevated == true ? CalveTia.App.Resources.Strings.Viewer_ElevatedSuffix : "")}";
             _monitors = info.Monitors ?? [];
 
             // Clearing the list and setting SelectedIndex both raise SelectionChanged, and the
@@ -138,7 +142,7 @@ public partial class ViewerWindow : Window
         Dispatcher.BeginInvoke(() =>
         {
             SubBlock.Text = desktop == "Default"
-                ? SubBlock.Text
+                ? _machineInfo
                 : string.Format(CalveTia.App.Resources.Strings.Viewer_DesktopChanged, desktop);
         });
     }
@@ -189,7 +193,7 @@ public partial class ViewerWindow : Window
                 _canvas.WritePixels(new Int32Rect(0, 0, width, height), pixels, stride, (int)header.X, (int)header.Y);
                 OverlayText.Text = "";
             }
-            catch (Exception ex) when (ex is NotSupportedException or ArgumentException)
+            catch (Exception ex) when (ex is NotSupportedException or ArgumentException or FileFormatException)
             {
                 Diagnostics.CrashLog.Write($"{nameof(ViewerWindow)}.{nameof(OnFrameReceived)}", ex, false);
             }

@@ -15,7 +15,7 @@ internal static class WpfKeyMapper
 
     public static string? ToCode(Key key) => Map.GetValueOrDefault(key);
 
-    /// <summary>The agent's inverse of ToCode; of two keys sharing a code, either one is returned.</summary>
+    /// <summary>The agent's inverse of ToCode.</summary>
     public static Key? FromCode(string code) => Codes.TryGetValue(code, out var key) ? key : null;
 
     private static readonly Dictionary<string, Key> Codes = Map.DistinctBy(p => p.Value).ToDictionary(p => p.Value, p => p.Key);
@@ -61,10 +61,10 @@ internal static class WpfKeyMapper
         d[Key.OemPlus] = "Equal";
         d[Key.OemOpenBrackets] = "BracketLeft";
         d[Key.OemCloseBrackets] = "BracketRight";
-        // OemPipe and OemBackslash both map to "Backslash", so the remote side cannot tell those
-        // two keys apart.
+        // OemBackslash is the ISO key between left Shift and Z, which KeyboardEvent.code names
+        // IntlBackslash.
         d[Key.OemPipe] = "Backslash";
-        d[Key.OemBackslash] = "Backslash";
+        d[Key.OemBackslash] = "IntlBackslash";
         d[Key.OemSemicolon] = "Semicolon";
         d[Key.OemQuotes] = "Quote";
         d[Key.OemComma] = "Comma";
