@@ -18,7 +18,7 @@ internal static class WpfKeyMapper
     /// <summary>The agent's inverse of ToCode.</summary>
     public static Key? FromCode(string code) => Codes.TryGetValue(code, out var key) ? key : null;
 
-    private static readonly Dictionary<string, Key> Codes = Map.DistinctBy(p => p.Value).ToDictionary(p => p.Value, p => p.Key);
+    private static readonly Dictionary<string, Key> Codes = Map.ToDictionary(p => p.Value, p => p.Key);
 
     private static Dictionary<Key, string> Build()
     {
