@@ -30,10 +30,10 @@ public sealed class DeviceIdentity
 public sealed class IdentityStore
 {
     /// <summary>
-    /// Load uses the same limit: 60 attempts 250 ms apart, up to about 15 seconds before giving up.
+    /// Load and Save share this limit: 60 attempts 250 ms apart, up to about 15 seconds before giving up.
     /// </summary>
-    private const int WriteRetryCount = 60;
-    private const int WriteRetryDelayMs = 250;
+    private const int RetryCount = 60;
+    private const int RetryDelayMs = 250;
 
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("CalveTia.identity.v1");
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true };
@@ -42,9 +42,9 @@ public sealed class IdentityStore
     {
         Exception? lastIoException = null;
 
-        for (int attempt = 1; attempt <= WriteRetryCount; attempt++)
+        for (int attempt = 1; attempt <= RetryCount; attempt++)
         {
-            bool isLastAttempt = attempt == WriteRetryCount;
+            bool isLastAttempt = attempt == RetryCount;
 
             try
             {
@@ -53,7 +53,7 @@ public sealed class IdentityStore
                 if (!File.Exists(AppPaths.IdentityFile))
                 {
                     if (isLastAttempt) return null;
-                    Thread.Sleep(WriteRetryDelayMs);
+                    Thread.Sleep(RetryDelayMs);
                     continue;
                 }
 
@@ -63,7 +63,7 @@ public sealed class IdentityStore
                 if (model is null || string.IsNullOrEmpty(model.DeviceCode) || string.IsNullOrEmpty(model.ProtectedSecret))
                 {
                     if (isLastAttempt) return null;
-                    Thread.Sleep(WriteRetryDelayMs);
+                    Thread.Sleep(RetryDelayMs);
                     continue;
                 }
 
@@ -82,7 +82,7 @@ public sealed class IdentityStore
             {
                 // Dosya geçici olarak kilitli olabilir (AV, servis); tekrar denenir.
                 lastIoException = ex;
-                if (!isLastAttempt) Thread.Sleep(WriteRetryDelayMs);
+                if (!isLastAttempt) Thread.Sleep(RetryDelayMs);
             }
             catch (Exception ex) when (ex is JsonException or CryptographicException or FormatException)
             {
@@ -93,7 +93,7 @@ public sealed class IdentityStore
         }
 
         // Reached only when the final attempt failed with a lock or permission error.
-        CrashLog.Write("IdentityStore.Load", new IOException($"{WriteRetryCount} denemenin tümü başarısız oldu", lastIoException), isTerminating: false);
+        CrashLog.Write("IdentityStore.Load", new IOException($"{RetryCount} denemenin tümü başarısız oldu", lastIoException), isTerminating: false);
         return null;
     }
 
@@ -114,7 +114,7 @@ public sealed class IdentityStore
         var content = JsonSerializer.Serialize(model, JsonOptions);
 
         // Dosya geçici olarak kilitli olabilir; tekrar denenir.
-        for (int attempt = 1; attempt <= WriteRetryCount; attempt++)
+        for (int attempt = 1; attempt <= RetryCount; attempt++)
         {
             try
             {
@@ -126,8 +126,8 @@ public sealed class IdentityStore
             {
                 // After the last attempt the error goes to the caller and the old identity file
                 // stays as it was.
-                if (attempt == WriteRetryCount) throw;
-                Thread.Sleep(WriteRetryDelayMs);
+                if (attempt == RetryCount) throw;
+                Thread.Sleep(RetryDelayMs);
             }
         }
     }
