@@ -138,7 +138,7 @@ public sealed class ViewerSession : IDisposable
         // Frames whose header can't be read are dropped.
         if (!FrameHeader.TryRead(data, out var header)) return;
         // Keep only the payload past the fixed 16-byte header.
-        var payload = data[16..];
+        var payload = data[FrameHeader.Size..];
         FrameReceived?.Invoke(header, payload);
     }
 

@@ -4,6 +4,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CalveTia.Contracts;
+using Strings = CalveTia.App.Resources.Strings;
 
 namespace CalveTia.App.Viewer;
 
@@ -83,7 +84,7 @@ public partial class ViewerWindow : Window
         {
             // Any connect failure is shown on the overlay here instead of escaping the async
             // Loaded handler.
-            Dispatcher.Invoke(() => OverlayText.Text = string.Format(CalveTia.App.Resources.Strings.Viewer_Overlay_ConnectFailed, ex.Message));
+            Dispatcher.Invoke(() => OverlayText.Text = string.Format(Strings.Viewer_Overlay_ConnectFailed, ex.Message));
         }
     }
 
@@ -96,16 +97,16 @@ public partial class ViewerWindow : Window
                 // For "ending-soon-N", the text after the prefix is shown as-is. The overlay and
                 // status dot keep their current state.
                 string minutes = state["ending-soon-".Length..];
-                EndingSoonText.Text = string.Format(CalveTia.App.Resources.Strings.Viewer_EndingSoon, minutes);
+                EndingSoonText.Text = string.Format(Strings.Viewer_EndingSoon, minutes);
                 EndingSoonBanner.Visibility = Visibility.Visible;
                 return;
             }
 
             OverlayText.Text = state switch
             {
-                "waiting-agent" => CalveTia.App.Resources.Strings.Viewer_Overlay_WaitingAgent,
+                "waiting-agent" => Strings.Viewer_Overlay_WaitingAgent,
                 "connected" => "",
-                _ => string.Format(CalveTia.App.Resources.Strings.Viewer_Overlay_UnknownState, state),
+                _ => string.Format(Strings.Viewer_Overlay_UnknownState, state),
             };
 
             // Green only when connected; every other state falls back to neutral gray.
@@ -119,7 +120,7 @@ public partial class ViewerWindow : Window
     {
         Dispatcher.BeginInvoke(() =>
         {
-            SubBlock.Text = _machineInfo = $"{info.Machine} · v{info.Version}{(info.Elevated == true ? CalveTia.App.Resources.Strings.Viewer_ElevatedSuffix : "")}";
+            SubBlock.Text = _machineInfo = $"{info.Machine} · v{info.Version}{(info.Elevated == true ? Strings.Viewer_ElevatedSuffix : "")}";
             _monitors = info.Monitors ?? [];
 
             // Clearing the list and setting SelectedIndex both raise SelectionChanged, and the
@@ -127,10 +128,10 @@ public partial class ViewerWindow : Window
             // stands for _monitors[i], and the label shows the one-based m.Index + 1.
             _suppressConfigEvents = true;
             MonitorCombo.Items.Clear();
-            MonitorCombo.Items.Add(CalveTia.App.Resources.Strings.Viewer_AllMonitors);
+            MonitorCombo.Items.Add(Strings.Viewer_AllMonitors);
             foreach (MonitorInfo m in _monitors)
             {
-                MonitorCombo.Items.Add(string.Format(CalveTia.App.Resources.Strings.Viewer_MonitorItem, m.Index + 1, m.Width, m.Height) + (m.Primary ? CalveTia.App.Resources.Strings.Viewer_MonitorItemPrimary : ""));
+                MonitorCombo.Items.Add(string.Format(Strings.Viewer_MonitorItem, m.Index + 1, m.Width, m.Height) + (m.Primary ? Strings.Viewer_MonitorItemPrimary : ""));
             }
             MonitorCombo.SelectedIndex = 0;
             _suppressConfigEvents = false;
@@ -143,7 +144,7 @@ public partial class ViewerWindow : Window
         {
             SubBlock.Text = desktop == "Default"
                 ? _machineInfo
-                : string.Format(CalveTia.App.Resources.Strings.Viewer_DesktopChanged, desktop);
+                : string.Format(Strings.Viewer_DesktopChanged, desktop);
         });
     }
 
@@ -170,7 +171,7 @@ public partial class ViewerWindow : Window
                 // same size are patched into the existing bitmap.
                 if (_canvas is null || _canvas.PixelWidth != header.ImageWidth || _canvas.PixelHeight != header.ImageHeight)
                 {
-                    _canvas = new WriteableBitmap((int)header.ImageWidth, (int)header.ImageHeight, 96, 96, PixelFormats.Bgra32, null);
+                    _canvas = new WriteableBitmap(header.ImageWidth, header.ImageHeight, 96, 96, PixelFormats.Bgra32, null);
                     RemoteImage.Source = _canvas;
                 }
 
@@ -190,7 +191,7 @@ public partial class ViewerWindow : Window
                 // The stride covers the whole decoded frame while the source rect takes only its
                 // clamped top-left width×height. An undecodable JPEG or a bad rectangle is logged,
                 // and only this frame is lost.
-                _canvas.WritePixels(new Int32Rect(0, 0, width, height), pixels, stride, (int)header.X, (int)header.Y);
+                _canvas.WritePixels(new Int32Rect(0, 0, width, height), pixels, stride, header.X, header.Y);
                 OverlayText.Text = "";
             }
             catch (Exception ex) when (ex is NotSupportedException or ArgumentException or FileFormatException)
@@ -204,7 +205,7 @@ public partial class ViewerWindow : Window
     {
         Dispatcher.BeginInvoke(() =>
         {
-            OverlayText.Text = string.Format(CalveTia.App.Resources.Strings.Viewer_Overlay_ConnectionClosed, reason);
+            OverlayText.Text = string.Format(Strings.Viewer_Overlay_ConnectionClosed, reason);
             StatusDot.Fill = (Brush)FindResource("RedBrush");
         });
     }
