@@ -11,9 +11,6 @@ namespace CalveTia.App;
 
 public partial class App : Application
 {
-    private static readonly string[] SupportedLanguages =
-        AppSettings.SupportedLanguages;
-
     private Mutex? _singleInstanceMutex;
     private AppState? _state;
     private MainWindow? _mainWindow;
@@ -26,7 +23,7 @@ public partial class App : Application
 
         // Before the mutex / any UI: the first dialog already comes out in the
         // OS language, or in English.
-        ApplyCulture(Config.AppSettings.MatchOsCultureOrEnglish(CultureInfo.InstalledUICulture));
+        ApplyCulture(AppSettings.MatchOsCultureOrEnglish(CultureInfo.InstalledUICulture));
 
         // The Global\ prefix puts the mutex in the machine-wide namespace, so an instance in
         // another logon session is refused too. initiallyOwned gives this UI thread ownership only
@@ -82,7 +79,7 @@ public partial class App : Application
     public static void ApplyCulture(string? languageCode)
     {
         var culture = new CultureInfo(
-            languageCode is not null && SupportedLanguages.Contains(languageCode, StringComparer.OrdinalIgnoreCase)
+            languageCode is not null && AppSettings.SupportedLanguages.Contains(languageCode, StringComparer.OrdinalIgnoreCase)
                 ? languageCode : "tr");
         CultureInfo.CurrentCulture = culture;
         CultureInfo.CurrentUICulture = culture;

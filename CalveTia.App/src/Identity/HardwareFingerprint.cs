@@ -31,7 +31,7 @@ public static class HardwareFingerprint
 
         // Order and separator set the hash; a missing field stays as an empty slot, e.g.
         // "CPU||UUID", so changing either changes every fingerprint.
-        var combined = string.Join("|", parts.Select(p => p ?? ""));
+        var combined = string.Join("|", parts);
         // Gives 64 lowercase hex characters.
         _cached = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(combined)));
         return _cached;

@@ -16,7 +16,7 @@ namespace CalveTia.App.UI;
 [SupportedOSPlatform("windows")]
 public sealed class AppState : INotifyPropertyChanged, IDisposable
 {
-    private readonly CalveTia.App.Identity.IdentityStore _identityStore = new();
+    private readonly IdentityStore _identityStore = new();
     private readonly AccessPasswordStore _accessPasswords = new();
     private readonly ApiClient _api;
     private ControlChannelClient? _control;
