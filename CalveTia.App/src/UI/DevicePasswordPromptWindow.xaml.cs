@@ -200,16 +200,7 @@ public partial class DevicePasswordPromptWindow : Window
         BuyLicenseLinkButton.Visibility = Visibility.Visible;
     }
 
-    private void OnBuyLicenseLinkClick(object sender, RoutedEventArgs e)
-    {
-        try
-        {
-            // UseShellExecute is needed to open a URL in the default browser. Win32Exception,
-            // raised when no handler exists, is ignored.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://vendor.example/pricing") { UseShellExecute = true });
-        }
-        catch (System.ComponentModel.Win32Exception) { /* no browser — ignore */ }
-    }
+    private void OnBuyLicenseLinkClick(object sender, RoutedEventArgs e) => MainWindow.OpenUrl("https://vendor.example/pricing");
 
     private void ShowError(string message)
     {
